@@ -1,0 +1,7 @@
+namespace CalreRix.KF.Launcher.Models;
+
+public enum LauncherMode
+{
+    NoSteam,
+    Steam
+}
