@@ -8,7 +8,7 @@ public sealed record LauncherNews(string Title, string Excerpt, string Link, Dat
     public static LauncherNews Fallback { get; } = new(
         "Новости проекта CalreRix",
         "Свежие анонсы, обновления серверов и события Killing Floor доступны на сайте проекта.",
-        "https://project.example/killing-floor/category/news",
+        "https://calrerix.example/killing-floor/category/news",
         null);
 }
 

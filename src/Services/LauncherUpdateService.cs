@@ -23,9 +23,9 @@ public sealed class LauncherUpdateService : IDisposable
 
     public LauncherUpdateService()
     {
-        // With no entry assembly the version is 0.0, so any published manifest version counts as
+        // With no entry assembly the version is 0.0.0, so any published manifest version counts as
         // newer.
-        _currentVersion = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0);
+        _currentVersion = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
         _httpClient = new HttpClient(new HttpClientHandler
         {
             AutomaticDecompression = DecompressionMethods.All
@@ -33,8 +33,8 @@ public sealed class LauncherUpdateService : IDisposable
         {
             Timeout = TimeSpan.FromSeconds(45)
         };
-        // ToString(3) requires at least three version components; an assembly version always has
-        // four, but the 0.0 fallback has only two and would throw.
+        // ToString(3) requires at least three version components; an assembly version has four and
+        // the fallback three.
         _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("CalreRix-KF-Launcher/" + _currentVersion.ToString(3));
     }
 
