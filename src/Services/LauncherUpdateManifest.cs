@@ -49,6 +49,12 @@ internal static class LauncherUpdateManifest
             throw new InvalidDataException("Не указана корректная версия лаунчера.");
         }
 
+        // The version is shown and stored with three parts (ToString(3)), so "1.4" becomes 1.4.0.
+        if (version.Build < 0)
+        {
+            version = new Version(version.Major, version.Minor, 0);
+        }
+
         // The download URL must be HTTPS on exactly calrerix.ru; subdomains and other hosts are
         // rejected.
         if (!values.TryGetValue("url", out var urlText) ||

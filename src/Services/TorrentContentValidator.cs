@@ -57,6 +57,8 @@ public static class TorrentContentValidator
             .Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0 || parts.Any(static part => part is "." or ".." || part.IndexOfAny(['<', '>', '"', '|', '?', '*']) >= 0))
             throw new InvalidDataException("Недопустимый путь в torrent: " + path);
-        return Path.Combine(parts);
+        // Windows drops trailing dots and spaces from each name when it creates the file, so they
+        // are dropped here too before the names are compared.
+        return Path.Combine(parts.Select(static part => part.TrimEnd('.', ' ')).ToArray());
     }
 }

@@ -21,6 +21,14 @@ public class LauncherUpdateTests
             Sha.ToUpperInvariant(), 1024, new Uri("https://forum.calrerix.example/1.4")), update);
     }
 
+    [Fact]
+    public void TwoPartVersionGetsZeroBuild()
+    {
+        var update = LauncherUpdateManifest.Parse($"version=1.4\nurl=https://calrerix.ru/KF_Launcher.exe\nsha256={Sha}");
+
+        Assert.Equal("1.4.0", update.Version.ToString(3));
+    }
+
     [Theory]
     [InlineData("version=1.4.0\nversion=1.5.0", "указан несколько раз")]
     [InlineData("url=https://calrerix.ru/a.exe", "корректная версия")]

@@ -19,6 +19,8 @@ public class TorrentContentValidatorTests
     [InlineData("Torrent пытается заменить защищённый файл: KF_LAUNCHER.EXE", "KF_LAUNCHER.EXE")]
     [InlineData("Torrent пытается заменить защищённый файл: MyLauncher.exe", "MyLauncher.exe")]
     [InlineData("Torrent содержит повторяющийся путь: A/b.txt", "a/B.txt", "A\\b.txt")]
+    [InlineData("Torrent пытается заменить защищённый файл: KF_Launcher.exe", "KF_Launcher.exe. ")]
+    [InlineData("Torrent содержит повторяющийся путь: readme.txt", "readme.txt", "readme.txt.")]
     [InlineData("Torrent не содержит файлов игры.")]
     public async Task UnsafeTorrentIsRefused(string message, params string[] paths)
     {
