@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Media;
 using CalreRix.KF.Launcher.Infrastructure;
@@ -27,7 +28,7 @@ public sealed class MainViewModel : ObservableObject
     /// Shutdown waits at most this long for the P2P service to stop, so a stalled peer connection
     /// cannot hold the window open.
     /// </summary>
-    private static readonly global::System.TimeSpan ShutdownTimeout = global::System.TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan ShutdownTimeout = TimeSpan.FromSeconds(2);
     private LauncherUpdateInfo? _availableLauncherUpdate;
     private bool _isLauncherUpdating;
     private bool _isLauncherUpdateAvailable;
@@ -35,7 +36,7 @@ public sealed class MainViewModel : ObservableObject
     private bool _nicknameLoaded;
     private bool _isLaunching;
     private bool _isInitializingNickname;
-    private global::System.Diagnostics.Process? _launchedProcess;
+    private Process? _launchedProcess;
     private string _launcherUpdateText = "Проверка версии лаунчера…";
     private string _launcherUpdateButtonText = "ПРОВЕРИТЬ";
     private string _nickname = string.Empty;
@@ -251,7 +252,7 @@ public sealed class MainViewModel : ObservableObject
 
     public string GameRootDisplayPath => _paths.GameRoot;
     public string LauncherVersionText => "L A U N C H E R   v" +
-        global::System.Reflection.Assembly.GetExecutingAssembly().GetName().Version!.ToString(3);
+        Assembly.GetExecutingAssembly().GetName().Version!.ToString(3);
 
     public string RevIniDisplayPath => Path.Combine(_paths.GameRoot, "rev.ini");
 
