@@ -254,7 +254,7 @@ public sealed class MainViewModel : ObservableObject
     public string LauncherVersionText => "L A U N C H E R   v" +
         Assembly.GetExecutingAssembly().GetName().Version!.ToString(3);
 
-    public string RevIniDisplayPath => Path.Combine(_paths.GameRoot, "rev.ini");
+    public string RevIniDisplayPath => _paths.RevIniPath;
 
     public string LaunchTargetText => IsNoSteamSelected
         ? "RUN_KF.exe  •  администратор"
