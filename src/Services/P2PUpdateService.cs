@@ -96,8 +96,7 @@ public sealed class P2PUpdateService : IAsyncDisposable
             {
                 // The launcher can still complete the currently cached release offline. No previous
                 // state is removed; the next successful launch will refresh this torrent normally.
-                Torrent cachedTorrent = await Torrent.LoadAsync(_torrentMetadataPath).ConfigureAwait(false);
-                _torrent = cachedTorrent;
+                _torrent = await Torrent.LoadAsync(_torrentMetadataPath).ConfigureAwait(false);
                 TorrentContentValidator.Validate(_torrent, _paths.GameRoot, GetLauncherFileName());
                 Publish(new P2PStatusSnapshot(
                     P2PUpdateState.FetchingMetadata,

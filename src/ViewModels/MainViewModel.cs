@@ -623,9 +623,8 @@ public sealed class MainViewModel : ObservableObject
         // gives 1.5 and "1.50 КБ", 150000 gives "146 КБ".
         string[] suffixes = ["Б", "КБ", "МБ", "ГБ", "ТБ"];
         // Negative counts are shown as zero.
-        var value = Math.Max(0, bytes);
+        double number = Math.Max(0, bytes);
         var index = 0;
-        var number = (double)value;
         while (number >= 1024 && index < suffixes.Length - 1)
         {
             number /= 1024;
