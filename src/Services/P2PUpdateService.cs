@@ -294,7 +294,7 @@ public sealed class P2PUpdateService : IAsyncDisposable
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            // Expected during explicit stop/remediation.
+            // Expected during an explicit stop.
         }
         catch (Exception exception)
         {
